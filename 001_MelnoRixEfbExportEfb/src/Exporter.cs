@@ -51,7 +51,7 @@ namespace MelnoRix.Efb.Export.Efb
 
             // The default name is built from the departure airport, then the arrival airport, then
             // the file number.
-            FilenamePattern = new List<FilenamePatternElements>() { FilenamePatternElements.AirportFrom, FilenamePatternElements.AirportTo, FilenamePatternElements.Filenumber };
+            FilenamePattern = new List<FilenamePatternElements>() { FilenamePatternElements.AirportFrom, FilenamePatternElements.AirportTo, FilenamePatternElements.Num2 };
             FileExtension = ".efbr";
             AutoIncrementFilenumber = true;
         }
@@ -120,8 +120,8 @@ namespace MelnoRix.Efb.Export.Efb
                         // Any other waypoint type leaves the type field empty.
                         switch (wpt.Type)
                         {
-                            case WaypointTypes.NDB: wptType = "N"; break;
-                            case WaypointTypes.VOR: wptType = "P"; break;
+                            case WaypointTypes.NavaidOrFix: wptType = "N"; break;
+                            case WaypointTypes.Position: wptType = "P"; break;
                             case WaypointTypes.Airport: wptType = "A"; break;
                         }
 

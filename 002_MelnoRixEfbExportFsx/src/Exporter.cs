@@ -29,8 +29,8 @@ namespace MelnoRix.Efb.Export.Fsx
             ExporterName = "FSX/P3D"; 
             FilenamePattern = new List<FilenamePatternElements>
                                                     {
-                                                        FilenamePatternElements.Departure,
-                                                        FilenamePatternElements.Arrival,
+                                                        FilenamePatternElements.IcaoFrom,
+                                                        FilenamePatternElements.IcaoTo,
                                                         FilenamePatternElements.DateZulu
                                                     };
             FileExtension = ".pln";
@@ -164,7 +164,7 @@ namespace MelnoRix.Efb.Export.Fsx
                     case WaypointTypes.Airport:
                         CreateAirportWaypoint(wpt);
                         break;
-                    case WaypointTypes.Navaid:
+                    case WaypointTypes.NavaidOrFix:
                         CreateNavaidWaypoint(wpt);
                         break;
                     case WaypointTypes.Position:
@@ -210,13 +210,13 @@ namespace MelnoRix.Efb.Export.Fsx
             string type = "";
             switch (waypoint.NavaidType)
             {
-                case NavaidTypes.Vhf:
+                case NavaidTypes.Vor:
                     type = "VOR";
                     break;
                 case NavaidTypes.Ndb:
                     type = "NDB";
                     break;
-                case NavaidTypes.Designated:
+                case NavaidTypes.Fix:
                     type = "Intersection";
                     break;
             }
@@ -251,7 +251,7 @@ namespace MelnoRix.Efb.Export.Fsx
             // For example, 1234 gives "+001234.00" and 0 gives "+000000.00".
             return string.Format("{0}{1:000000}.00",
                                           elevation >= 0 ? "+" : "-",
-                                          elevation);
+                                          Math.Abs((long)elevation));
         }
         #endregion
 

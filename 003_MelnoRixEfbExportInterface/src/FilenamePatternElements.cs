@@ -54,6 +54,8 @@ namespace MelnoRix.Efb.Export.Interface
         [Description("<EFB>")]
         Efb,
         [Description("<VFR/IFR>")]
-        PlanType
+        PlanType,
+        [Description("DATE_ZULU")]
+        DateZulu
     }
 }
