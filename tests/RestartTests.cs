@@ -54,6 +54,24 @@ namespace MelnoRix.Efb.Tests
             return file;
         }
 
+        private static void Command(string name, string arguments)
+        {
+            using (var process = Process.Start(new ProcessStartInfo(name, arguments) { UseShellExecute = false }))
+            {
+                process.WaitForExit();
+            }
+        }
+
+        /// <summary>
+        /// A program that ends at once and is listed as its shell, not under its own name.
+        /// </summary>
+        private static string Script(string file)
+        {
+            File.WriteAllText(file, "#!/bin/sh\n");
+            Command("chmod", "+x " + file);
+            return file;
+        }
+
         /// <summary>
         /// All forms run one after another on one thread, as in the tool: Mono's Windows Forms
         /// hands work from other threads to the first thread that made a form.
@@ -136,6 +154,21 @@ namespace MelnoRix.Efb.Tests
         }
 
         [Fact]
+        public void RestartClosesWhenTheStartedProgramEndsUnseen()
+        {
+            var name = "EfbServerScript" + Process.GetCurrentProcess().Id;
+            var file = Script(Path.Combine(Application.StartupPath, name + ".exe"));
+            try
+            {
+                Run(() => new FormRestart(name));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void UpdateRunsEachInstallerDeletesThemAndFinishRestartsTheProgram()
         {
             var lines = RunUpdate("EfbServerProgram",
@@ -159,6 +192,32 @@ namespace MelnoRix.Efb.Tests
 
             Assert.Equal(message, RunUpdate(processToCheck, installer).Last());
             Assert.Empty(Process.GetProcessesByName("EfbServerProgram"));
+        }
+
+        [Fact]
+        public void UpdateGoesOnWhenTheInstallerEndsUnseen()
+        {
+            var installer = Script(Path.Combine(updates, "MelnoRix.EFB2.Server_Update_2.1.345.0.exe"));
+
+            Assert.Equal("It seems that the update for build 345 was cancelled. Press Finish to quit.", RunUpdate("EfbServerProgram", installer).Last());
+        }
+
+        [Fact]
+        public void UpdateKeepsAFileThatCannotBeDeletedAndFinishes()
+        {
+            var installer = Installer("MelnoRix.EFB2.Server_Update_2.1.345.0.exe");
+            var locked = Installer("melnorix.locked");
+            Command("chattr", "+i " + locked);
+            try
+            {
+                Assert.Equal("Update for build 345 successfully done.", RunUpdate("EfbServerProgram", installer).Last());
+                Assert.Equal(new[] { locked }, Directory.GetFiles(updates));
+                Assert.NotEmpty(Process.GetProcessesByName("EfbServerProgram"));
+            }
+            finally
+            {
+                Command("chattr", "-i " + locked);
+            }
         }
 
         [Fact]

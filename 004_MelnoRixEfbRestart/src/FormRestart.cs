@@ -65,16 +65,18 @@ namespace MelnoRix.Efb.Restart
                 // The executable is taken from the restarter's own folder, and ".exe" is appended
                 // here.
                 processToStart = System.IO.Path.Combine(Application.StartupPath, processName);
-                Process.Start(string.Format("{0}.exe", processToStart));
+                var process = Process.Start(string.Format("{0}.exe", processToStart));
 
                 // Wait till started before closing
                 isActive = true;
-                // Returns only once a process with this name is listed, polling every 100 ms.
-                while (isActive)
+                // Returns once a process with this name is listed, or once the started program has
+                // ended, polling every 100 ms.
+                while (isActive && !process.HasExited)
                 {
                     isActive = (Process.GetProcessesByName(processName).Length == 0);
                     Thread.Sleep(100);
                 }
+                process.Dispose();
             }
             catch (Exception e)
             {

@@ -198,15 +198,15 @@ namespace MelnoRix.Efb.Restart
                 var updateText = string.Format("{0} Running update '{1}'. Please wait ...", GetTimestampShort(DateTime.Now), Path.GetFileName(file));
                 syncContext.Send(OnUpdateListBoxSynchronized, updateText);
 
-                // Assumes the running installer's process name equals its file name without
-                // extension.
+                // The running installer is looked for under its file name without extension; one
+                // that has ended already, or runs under another name, ends the wait by HasExited.
                 var processName = Path.GetFileNameWithoutExtension(file);
                 Process process;
                 if (StartAndGetProcess(file, out process))
                 {
                     // make sure process started
                     bool isActive = true;
-                    while (isActive || process == null)
+                    while (isActive && !process.HasExited)
                     {
                         isActive = (Process.GetProcessesByName(processName).Length == 0);
                         Thread.Sleep(100);
@@ -215,13 +215,15 @@ namespace MelnoRix.Efb.Restart
                     // updates starts new thread, so we must wait for it to exit too.
                     var mustWait = true;
                     // Exited is raised only when EnableRaisingEvents is set. It fires on another
-                    // thread and clears mustWait through the closure.
-                    process.EnableRaisingEvents = true;
+                    // thread and clears mustWait through the closure; the handler is added first,
+                    // so an installer that has ended already still raises it.
                     process.Exited += (o, args) => { mustWait = false; };
+                    process.EnableRaisingEvents = true;
                     while (mustWait)
                     {
                         Thread.Sleep(100);
                     }
+                    process.Dispose();
 
                     // The installer is expected to write its build number to InstallationSuccess.
                     // A mismatch or a missing value is reported as cancelled.
@@ -348,7 +350,14 @@ namespace MelnoRix.Efb.Restart
             {
                 if (fi.Name.ToLowerInvariant().StartsWith("melnorix."))
                 {
-                    fi.Delete();
+                    // A locked file, or one whose access is denied, stays; the others are deleted.
+                    try
+                    {
+                        fi.Delete();
+                    }
+                    catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                    {
+                    }
                 }
             }
         }
