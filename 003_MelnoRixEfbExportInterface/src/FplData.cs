@@ -53,7 +53,11 @@ namespace MelnoRix.Efb.Export.Interface
         public void Clear()
         {
             IcaoFrom = "";
+            NameFrom = "";
+            ElevationFromFeet = 0;
             IcaoTo = "";
+            NameTo = "";
+            ElevationToFeet = 0;
             Routing = "";
             // Int32.MinValue marks "no cruise altitude", so a real altitude of zero stays
             // distinct.
