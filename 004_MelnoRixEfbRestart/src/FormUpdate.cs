@@ -215,11 +215,12 @@ namespace MelnoRix.Efb.Restart
                     // updates starts new thread, so we must wait for it to exit too.
                     var mustWait = true;
                     // Exited is raised only when EnableRaisingEvents is set. It fires on another
-                    // thread and clears mustWait through the closure; the handler is added first,
-                    // so an installer that has ended already still raises it.
+                    // thread and clears mustWait through the closure; the handler is added first.
+                    // It may not fire for an installer that has ended already, so HasExited ends
+                    // the wait too.
                     process.Exited += (o, args) => { mustWait = false; };
                     process.EnableRaisingEvents = true;
-                    while (mustWait)
+                    while (mustWait && !process.HasExited)
                     {
                         Thread.Sleep(100);
                     }
