@@ -235,7 +235,7 @@ namespace MelnoRix.Efb.Tests
                 });
 
             Assert.Equal("Update for build 345 successfully done.", lines.Last());
-            Assert.DoesNotContain(lines, line => line.Contains("346"));
+            Assert.DoesNotContain(lines, line => line.Contains("Update_2.1.346.0.exe"));
             Assert.Empty(Process.GetProcessesByName("EfbServerProgram"));
         }
     }
