@@ -1,5 +1,5 @@
 // Stand-in, not part of the product: plays the EFB application and its update installers, which
-// the restart tool (004) waits for, restarts and runs. What it does depends on the name it is
+// the restart tool waits for, restarts and runs. What it does depends on the name it is
 // started under:
 // - a name holding "Update_a.b.c.d" (an installer): records the build number c as
 //   InstallationSuccess and the folder above its own Updates folder as DataFolder under
