@@ -90,8 +90,8 @@ namespace MelnoRix.Efb.Export.Mfs
       // The version value is written with a comma, exactly as given.
       document.SetAttribute("version", "1,0");
 
-      XmlNode title = document.AppendChild(xmlDoc.CreateElement("Descr"));
-      title.InnerText = "AceXML Document";
+      XmlNode description = document.AppendChild(xmlDoc.CreateElement("Descr"));
+      description.InnerText = "AceXML Document";
 
       fplNode = document.AppendChild(xmlDoc.CreateElement("FlightPlan.FlightPlan"));
 
