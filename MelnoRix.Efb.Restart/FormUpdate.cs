@@ -122,10 +122,9 @@ namespace MelnoRix.Efb.Restart
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             base.OnFormClosing(e);
-            CloseReason closeReason = e.CloseReason;
 
             // Only user closes are refused while the worker runs. Other close reasons pass.
-            if (closeReason == CloseReason.UserClosing && threadUpdate.IsAlive)
+            if (e.CloseReason == CloseReason.UserClosing && threadUpdate.IsAlive)
             {
                 e.Cancel = true;
             }
